@@ -49,15 +49,15 @@ public class WMPEffectTests
     }
 
     [Theory]
-    [InlineData("{7A1C0001-5E2B-4D3A-9F10-000000000001}", false, true, "Bars,Peaks")]
-    [InlineData(Scope, true, true, "Line,Dots,Fill")]
-    [InlineData(Glow, true, false, "Glow")]
+    [InlineData("{7A1C0001-5E2B-4D3A-9F10-000000000001}", false, true, "Bars0,Peaks1")]
+    [InlineData(Scope, true, true, "Line0,Dots1,Fill2")]
+    [InlineData(Glow, true, false, "Glow0")]
     public void SelectsEachEffectByClsId(string clsId, bool isIWMPEffect2, bool isWindowLess, string presets)
     {
         WMPEffect effect = WMPEffect.SelectEffect(clsId, 1);
         Assert.Equal(isIWMPEffect2, effect.IsIWMPEffect2);
         Assert.Equal(isWindowLess, effect.IsWindowLess);
-        Assert.Equal(presets, string.Join(",", effect.Presets.Select(p => p.Name)));
+        Assert.Equal(presets, string.Join(",", effect.Presets.Select(p => p.Name + p._number)));
     }
 
     [Fact]
