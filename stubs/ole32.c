@@ -4,6 +4,8 @@
 #include <stdlib.h>
 #include <string.h>
 
+#define EFFECT_WINDOWEDONLY 0x8
+
 typedef int32_t HRESULT;
 typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
 
@@ -23,7 +25,7 @@ typedef struct {
 static const Kind kinds[] = {
     {{0x7A1C0001, 0x5E2B, 0x4D3A, {0x9F, 0x10, 0, 0, 0, 0, 0, 1}}, 0, 0, 2, {"Bars", "Peaks"}},
     {{0x7A1C0002, 0x5E2B, 0x4D3A, {0x9F, 0x10, 0, 0, 0, 0, 0, 2}}, 1, 0, 3, {"Line", "Dots", "Fill"}},
-    {{0x7A1C0003, 0x5E2B, 0x4D3A, {0x9F, 0x10, 0, 0, 0, 0, 0, 3}}, 1, 0x8, 1, {"Glow"}},
+    {{0x7A1C0003, 0x5E2B, 0x4D3A, {0x9F, 0x10, 0, 0, 0, 0, 0, 3}}, 1, EFFECT_WINDOWEDONLY, 1, {"Glow"}},
 };
 
 typedef struct { void **vtable; const Kind *kind; uint32_t refs; } Effect;
@@ -82,13 +84,14 @@ static HRESULT GetPresetCount(Effect *self, int *count)
 /* A windowed-only effect has no window to live in without a parent. */
 static HRESULT Create(Effect *self, void *parent)
 {
-    return (self->kind->capabilities & 0x8) && !parent ? 0x80004005 : 0;
+    return (self->kind->capabilities & EFFECT_WINDOWEDONLY) && !parent ? 0x80004005 : 0;
 }
 
 static void *vtable[20] = {
     [0 ... 19] = NotImplemented, [0] = QueryInterface, [1] = AddRef, [2] = Release, [5] = GetCapabilities,
     [7] = GetPresetTitle, [8] = GetPresetCount, [15] = Create,
 };
+
 HRESULT CoCreateInstance(const GUID *rclsid, void *outer, uint32_t context, const GUID *riid, void **ppv)
 {
     *ppv = NULL;

@@ -44,7 +44,7 @@ public class WMPEffectTests
     [Fact]
     public void NoEffectsKeyGivesEmptyArray()
     {
-        Registry.LocalMachine.DeleteSubKeyTree(Effects, false);
+        WriteEffects();
         Assert.Empty(InstalledEffect.GetInstalledEffectsFromRegistry());
     }
 
