@@ -71,6 +71,7 @@ namespace WMPEffects.Interop
                 if (clsId != "{48501FF0-F6A9-11D2-9435-00A0C92A2F2D}" && clsId != "{8D2A317B-D98B-4efa-89D6-E49F0ACF98A1}")
                     effects.Add(new InstalledEffect(name, description, clsId));
             }
+            registryKey.Close();
             // The order follows GetSubKeyNames, with the excluded entries removed.
             InstalledEffect[] installedEffects = effects.ToArray();
             return installedEffects;
