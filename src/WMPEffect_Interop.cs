@@ -25,15 +25,14 @@ namespace WMPEffects.Interop
 
         internal static InstalledEffect[] GetInstalledEffectsFromRegistry()
         {
-            RegistryKey baseKey = Registry.LocalMachine;
-            RegistryKey registryKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\MediaPlayer\Objects\Effects");
+            RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\MediaPlayer\Objects\Effects");
             // With no Effects key on the machine the result is an empty array, never null.
             if (registryKey == null)
                 return new InstalledEffect[0];
             string[] readEffectSubkeys = registryKey.GetSubKeyNames();
             // The name, description and clsId variables are declared outside the loop but every
             // one is reassigned on each pass, so no value carries over between sub-keys.
-            var effects = new List<InstalledEffect>(new List<InstalledEffect>());
+            var effects = new List<InstalledEffect>();
             string name = null;
             string description = null;
             string clsId = null;
@@ -73,8 +72,7 @@ namespace WMPEffects.Interop
             }
             registryKey.Close();
             // The order follows GetSubKeyNames, with the excluded entries removed.
-            InstalledEffect[] installedEffects = effects.ToArray();
-            return installedEffects;
+            return effects.ToArray();
         }
 
         public override string ToString()
