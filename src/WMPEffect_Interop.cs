@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Win32;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace WMPEffects.Interop
 {
